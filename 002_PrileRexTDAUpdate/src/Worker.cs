@@ -624,7 +624,7 @@ namespace PrileRex.TDA.Update
                 {
                     logMgr.Info("Contacting update server");
 
-                    var response = await client.GetAsync($"https://update-server.example/api/Packages/GetLatestByMajorMinor?packageVersion={requiredVersion}");
+                    var response = await client.GetAsync(CommonOpsManager.CombineUrl(TDAUpdateConfig.UpdateServerUrl, $"api/Packages/GetLatestByMajorMinor?packageVersion={requiredVersion}"));
 
                     if (response.IsSuccessStatusCode)
                     {
