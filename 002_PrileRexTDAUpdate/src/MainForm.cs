@@ -36,15 +36,15 @@ namespace PrileRex.TDA.Update
             ClientSize = new Size(640, 420);
             StartPosition = FormStartPosition.CenterScreen;
 
-            var title = new Label { Dock = DockStyle.Top, Height = 48, TextAlign = ContentAlignment.MiddleLeft, Font = new Font(_fonts["Poppins-Medium"], 16) };
+            var title = new Label { Dock = DockStyle.Top, Height = 48, TextAlign = ContentAlignment.MiddleLeft, Font = CreateFont("Poppins-Medium", 16) };
             title.Text = options.IsUninstall ? "Uninstalling TDA" : options.IsUpdate ? $"Updating TDA to {options.UpdateVersion}" : "Registering TDA";
 
-            _details.Font = new Font(_fonts["Lato-Regular"], 10);
+            _details.Font = CreateFont("Lato-Regular", 10);
             _details.Columns.Add("Step", 400);
             _details.Columns.Add("Result", 220);
-            _failedFont = new Font(_fonts["Lato-Bold"], 10);
-            _status.Font = new Font(_fonts["Roboto-Regular"], 9);
-            _close.Font = new Font(_fonts["Poppins-Regular"], 10);
+            _failedFont = CreateFont("Lato-Bold", 10, FontStyle.Bold);
+            _status.Font = CreateFont("Roboto-Regular", 9);
+            _close.Font = CreateFont("Poppins-Regular", 10);
             _close.Click += (sender, e) => Close();
 
             Controls.Add(_details);
@@ -64,6 +64,23 @@ namespace PrileRex.TDA.Update
             var worker = new Worker(_options, AddItem, CompleteItem, SetTaskProcessPosition, StepTaskProcess);
             RebootNeeded = await Task.Run(() => worker.Start());
             _close.Enabled = true;
+        }
+
+        private Font CreateFont(string name, float size, FontStyle style = FontStyle.Regular)
+        {
+            var font = new Font(_fonts[name], size, style);
+            try
+            {
+                // Measuring throws on Mono, whose libgdiplus cannot draw a font that a private collection
+                // loaded from memory.
+                _ = font.Height;
+                return font;
+            }
+            catch (ArgumentException)
+            {
+                // FontResourceMap's AddFontMemResourceEx has made the family available by its name too.
+                return new Font(_fonts[name].Name, size, style);
+            }
         }
 
         private int? AddItem(string text)
