@@ -150,18 +150,17 @@ namespace PrileRex.TDA
             }
         }
 
-        public static string SymDecryptWithPasswordToString(byte[] data, string password)
+        public static string SymDecryptWithPasswordToString(byte[] data, string password, int iterations = 1000)
         {
-            return Encoding.UTF8.GetString(SymDecryptWithPassword(data, password));
+            return Encoding.UTF8.GetString(SymDecryptWithPassword(data, password, iterations));
         }
 
-        public static byte[] SymDecryptWithPassword(byte[] data, string password)
+        public static byte[] SymDecryptWithPassword(byte[] data, string password, int iterations = 1000)
         {
             var IV = new byte[16];
             Array.Copy(data, 0, IV, 0, 16);
-            // No count is given here, so the library default is used; it has to match the count
-            // used to encrypt, which defaults to 1000.
-            using (var derivedBytes = new Rfc2898DeriveBytes(password, IV))
+            // The count has to match the one used to encrypt; both default to 1000.
+            using (var derivedBytes = new Rfc2898DeriveBytes(password, IV, iterations))
             {
                 var csp = AesCreate(derivedBytes.GetBytes(32));
                 using (var stream = new MemoryStream())

@@ -29,6 +29,14 @@ namespace PrileRex.TDA.Tests
         }
 
         [Fact]
+        public void AesWithPasswordRoundTripsWithAnotherIterationCount()
+        {
+            var data = Encryption.SymEncryptWithPassword("settings", "correct horse", 5000);
+
+            Assert.Equal("settings", Encryption.SymDecryptWithPasswordToString(data, "correct horse", 5000));
+        }
+
+        [Fact]
         public void AesFileRoundTrips()
         {
             var aes = Encryption.AesCreate();
