@@ -78,15 +78,14 @@ namespace PrileRex.TDA.Update
                     {
                         // Awaited so that the migration report is sent before any install task is
                         // started.
-                        await Task.Factory.StartNew(() => ProcessUpgradeReporting(registrySwaVersion, updateVersion));
+                        await Task.Factory.StartNew(() => ProcessUpgradeReporting(registrySwaVersion, updateVersion)).Unwrap();
 
                         DoesCoreModuleNeedUpdate(swAssignments);
 
                         int? idDotNet = _addItem?.Invoke("Verify install/version of .NET");
                         logMgr.Debug($"Invoke ID (.NET Runtime): {idDotNet}");
-                        // Not awaited: .NET, WebView2, dependency and module work run in parallel
-                        // with the registry write below, and SwUpdating is what later waits for
-                        // them by polling the static flags.
+                        // Not awaited: .NET, WebView2, dependency and module work run in parallel,
+                        // and SwUpdating is what later waits for them by polling the static flags.
                         Task.Factory.StartNew(() =>
                         {
                             try
@@ -133,18 +132,19 @@ namespace PrileRex.TDA.Update
                         });
 
                         // Update and install all the modules, including Core
-                        Task.Factory.StartNew(() =>
-                        {
-                            ProcessPackageModules(swAssignments);
-                        });
+                        await Task.Factory.StartNew(() => ProcessPackageModules(swAssignments)).Unwrap();
 
-                        // This runs straight away, not after the module tasks, so the new package
-                        // version is written to the registry before the modules have been
-                        // installed.
+                        // Written only once the modules are installed, so the registry never names
+                        // a version that is not installed.
                         id = _addItem?.Invoke("Updating version in Registry");
                         logMgr.Debug($"Invoke ID (Registry): {id}");
                         try
                         {
+                            if (!ModulesUpdateSuccessful)
+                            {
+                                throw new Exception("A module update failed; the TDA Package version was not changed.");
+                            }
+
                             new CommonOpsManager().WriteTDAVersionToRegistry(swAssignments.PackageVersion);
 
                             logMgr.Info($"TDA Package version written to Registry: {swAssignments.PackageVersion}");
@@ -203,6 +203,8 @@ namespace PrileRex.TDA.Update
                 logMgr.Error(exception.ToString());
                 CoreUpdateSuccessful = false;
                 ModulesUpdateSuccessful = false;
+                // Releases SwUpdating when the module work threw or never started.
+                ModulesUpdateComplete = true;
             }
         }
 
@@ -262,49 +264,65 @@ namespace PrileRex.TDA.Update
             // parallel installs all goes to the same progress bar.
             ApplicationInstallManager.ProgressChanged += ProgressChanged;
 
-            new DotNetManager().ProcessDotNet(swAssignments);
+            try
+            {
+                new DotNetManager().ProcessDotNet(swAssignments);
 
-            ApplicationInstallManager.ProgressChanged -= ProgressChanged;
+                _completeItem?.Invoke(id, true, "Success");
+            }
+            finally
+            {
+                ApplicationInstallManager.ProgressChanged -= ProgressChanged;
 
-            _completeItem?.Invoke(id, true, "Success");
-
-            // Set only on success; if ProcessDotNet throws, the caller's catch reports failure but
-            // the flag stays false, and SwUpdating then waits for as long as DotNetUpdateNeeded is
-            // true.
-            DotNetUpdateComplete = true;
+                // Set whether or not the install threw; the caller's catch reports a failure.
+                DotNetUpdateComplete = true;
+            }
         }
 
         private void VerifyWebViewInstalled(ApiSwAssignments swAssignments, int? id)
         {
             ApplicationInstallManager.ProgressChanged += ProgressChanged;
 
-            new WebViewManager().ProcessWebView(swAssignments);
+            try
+            {
+                new WebViewManager().ProcessWebView(swAssignments);
 
-            ApplicationInstallManager.ProgressChanged -= ProgressChanged;
+                _completeItem?.Invoke(id, true, "Success");
+            }
+            finally
+            {
+                ApplicationInstallManager.ProgressChanged -= ProgressChanged;
 
-            _completeItem?.Invoke(id, true, "Success");
-
-            // Same rule as for .NET: this flag stays false when ProcessWebView throws.
-            WebViewUpdateComplete = true;
+                // Set whether or not the install threw; the caller's catch reports a failure.
+                WebViewUpdateComplete = true;
+            }
         }
 
         private void GetPackageDependencies(ApiSwAssignments swAssignments, int placeholder, int? id)
         {
             ApplicationInstallManager.ProgressChanged += ProgressChanged;
 
-            AreDependenciesDownloadsComplete = new DependencyManager().GetPackageDependencies(swAssignments);
+            try
+            {
+                new DependencyManager().GetPackageDependencies(swAssignments);
 
-            logMgr.Info($"Download of module dependencies is complete. ID: {id.GetValueOrDefault()}");
+                logMgr.Info($"Download of module dependencies is complete. ID: {id.GetValueOrDefault()}");
 
-            ApplicationInstallManager.ProgressChanged -= ProgressChanged;
+                _completeItem?.Invoke(id, true, "Success");
+            }
+            finally
+            {
+                ApplicationInstallManager.ProgressChanged -= ProgressChanged;
 
-            _completeItem?.Invoke(id, true, "Success");
+                // Set even when a download throws, so that ProcessPackageModules stops waiting.
+                AreDependenciesDownloadsComplete = true;
+            }
         }
 
         /// <summary>
         /// Downloads and Runs Package Modules to install and/or update
         /// </summary>
-        private async void ProcessPackageModules(ApiSwAssignments swAssignments)
+        private async Task ProcessPackageModules(ApiSwAssignments swAssignments)
         {
             bool moduleUpdateSucceeded;
 
@@ -319,6 +337,10 @@ namespace PrileRex.TDA.Update
 
                     moduleUpdateSucceeded = true;
 
+                    // Subscribed until every module task has finished, so that their downloads
+                    // report progress.
+                    ApplicationInstallManager.ProgressChanged += ProgressChanged;
+
                     foreach (var module in swAssignments.Modules)
                     {
                         int? id;
@@ -329,8 +351,7 @@ namespace PrileRex.TDA.Update
                         {
                             // AreDependenciesDownloadsComplete is only set by
                             // GetPackageDependencies, which runs on its own task, so no module is
-                            // processed until that task has finished its downloads; if it throws
-                            // before the assignment, this loop never ends.
+                            // processed until that task has finished its downloads.
                             while (!AreDependenciesDownloadsComplete)
                             {
                                 await Task.Delay(500);
@@ -338,10 +359,6 @@ namespace PrileRex.TDA.Update
                             }
 
                             id = _addItem?.Invoke("Verify install/version of Module " + module.ModName);
-
-                            // The handler is removed again just after StartNew returns, usually
-                            // before the module task runs, so that task may report no progress.
-                            ApplicationInstallManager.ProgressChanged += ProgressChanged;
 
                             try
                             {
@@ -376,17 +393,15 @@ namespace PrileRex.TDA.Update
 
                                 _completeItem?.Invoke(id, false, ex.Message);
                             }
-
-                            ApplicationInstallManager.ProgressChanged -= ProgressChanged;
-
                         }
                     }
                     // Slots stay null for the updater's own module, so they are filtered out
                     // before waiting; WaitAll blocks this thread until every module task has
                     // finished.
                     Task.WaitAll(installTasks.Where(t => t != null).ToArray());
+                    ApplicationInstallManager.ProgressChanged -= ProgressChanged;
                     // Set only after all module tasks finish, which releases the wait loops in
-                    // SwUpdating; if an exception is thrown above instead, this flag is never set.
+                    // SwUpdating; if an exception is thrown instead, UpdateTDA's catch sets it.
                     ModulesUpdateComplete = true;
                     ModulesUpdateSuccessful = moduleUpdateSucceeded;
                 }
@@ -466,7 +481,7 @@ namespace PrileRex.TDA.Update
                         }
                         else
                         {
-                            logMgr.Error("SwManagementApiBaseUrl is null or whitespace.");
+                            logMgr.Error($"Migration report failed: {response?.StatusCode}");
                         }
                     }
                     else
@@ -501,7 +516,7 @@ namespace PrileRex.TDA.Update
                 }
                 else
                 {
-                    _completeItem?.Invoke(id, false, "Success");
+                    _completeItem?.Invoke(id, false, "Uninstall failed. Please contact an administrator for assistance.");
                 }
             }
             catch (Exception e)

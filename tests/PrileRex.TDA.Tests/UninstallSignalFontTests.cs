@@ -31,6 +31,16 @@ namespace PrileRex.TDA.Tests
         }
 
         [Fact]
+        public async Task UninstallWithoutServicesReportsFailure()
+        {
+            StubRun.Reset();
+
+            var (_, steps) = await StubRun.Start(new Options { IsUninstall = true });
+
+            Assert.Equal("Failed: Uninstall failed. Please contact an administrator for assistance.", steps["Uninstall solution"]);
+        }
+
+        [Fact]
         public void SignalSetsTheStartedEvent()
         {
             using (var started = new EventWaitHandle(false, EventResetMode.ManualReset, "TDAUpdateStarted"))

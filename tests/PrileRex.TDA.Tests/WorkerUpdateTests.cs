@@ -48,5 +48,31 @@ namespace PrileRex.TDA.Tests
             Assert.False(result);
             Assert.Equal("Failed: Unable to retrieve the SW Assignment.", steps["TDA Update process"]);
         }
+
+        [Fact]
+        public async Task UpdateWhoseDownloadsFailReportsThemAndKeepsTheRecordedVersion()
+        {
+            StubRun.Reset();
+            new Update.Common.CommonOpsManager().WriteTDAVersionToRegistry("3.2.1");
+
+            var (_, steps) = await StubRun.Start(Update("3.2.7"));
+
+            Assert.StartsWith("Failed:", steps["Verify install/version of .NET"]);
+            Assert.StartsWith("Failed:", steps["Verify presence of Module dependencies"]);
+            Assert.StartsWith("Failed:", steps["Verify install/version of Module TDA Viewer"]);
+            Assert.StartsWith("Failed:", steps["Updating version in Registry"]);
+            Assert.Equal("3.2.1", StubRun.ReadTDAValue("TDAVersion"));
+        }
+
+        [Fact]
+        public async Task UpdateWithoutModulesReportsItAndEnds()
+        {
+            StubRun.Reset();
+
+            var (result, steps) = await StubRun.Start(Update("3.1.4"));
+
+            Assert.False(result);
+            Assert.False(steps.ContainsKey("Updating version in Registry"));
+        }
     }
 }
