@@ -3,7 +3,7 @@ using System.IO;
 namespace TDA.Update.Properties
 {
     /// <summary>
-    /// The fonts embedded from src/Resources.
+    /// The fonts embedded from the Resources folder.
     /// </summary>
     internal static class Resources
     {
