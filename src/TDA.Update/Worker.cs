@@ -122,7 +122,7 @@ namespace PrileRex.TDA.Update
                         {
                             try
                             {
-                                GetPackageDependencies(swAssignments, 0, idDependencies);
+                                GetPackageDependencies(swAssignments, idDependencies);
                             }
                             catch (Exception e)
                             {
@@ -298,7 +298,7 @@ namespace PrileRex.TDA.Update
             }
         }
 
-        private void GetPackageDependencies(ApiSwAssignments swAssignments, int placeholder, int? id)
+        private void GetPackageDependencies(ApiSwAssignments swAssignments, int? id)
         {
             ApplicationInstallManager.ProgressChanged += ProgressChanged;
 
@@ -477,7 +477,7 @@ namespace PrileRex.TDA.Update
 
                         if (response != null && response.StatusCode == System.Net.HttpStatusCode.OK)
                         {
-                            string stringResponse = await response.Content.ReadAsStringAsync();
+                            await response.Content.ReadAsStringAsync();
                         }
                         else
                         {
